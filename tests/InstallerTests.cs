@@ -77,13 +77,15 @@ public class InstallerTests : IDisposable {
     }
 
     [Fact]
-    public void CheckSpaceFailuresGoToTheDiagnosticsLog() {
+    public void CheckSpaceAndStopHelpersFailuresGoToTheDiagnosticsLog() {
         string[] places = { folder, folder, folder };
         Assert.Equal(1, Installer(new[] { "check-space", Path.Combine(folder, "missing.zip") }.Concat(places).Concat(new[] { "1", "report" }).ToArray()));
         Assert.Equal(1, Installer(new[] { "check-space", Path.Combine(folder, "missing.zip") }.Concat(places).Concat(new[] { "18446744073709551615", "report" }).ToArray()));
+        Assert.Equal(1, Installer("stop-helpers", "", "MelreNor"));
         List<IDictionary> lines = Lines(Temp("diagnostics.log"));
-        Assert.Equal(new[] { "System.IO.FileNotFoundException", "System.OverflowException" }, lines.Select(line => line["type"]));
-        Assert.All(lines, line => Assert.Equal(new object[] { "check-space", "production", "1.0.0" }, new[] { "operation", "environment", "version" }.Select(key => line[key])));
+        Assert.Equal(new[] { "System.IO.FileNotFoundException", "System.OverflowException", "System.ArgumentException" }, lines.Select(line => line["type"]));
+        Assert.Equal(new[] { "check-space", "check-space", "stop-helpers" }, lines.Select(line => line["operation"]));
+        Assert.All(lines, line => Assert.Equal(new object[] { "production", "1.0.0" }, new[] { "environment", "version" }.Select(key => line[key])));
     }
 
     [Fact]

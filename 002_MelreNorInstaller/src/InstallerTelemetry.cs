@@ -14,7 +14,7 @@ namespace MelreNor.Installer {
     /// </summary>
     internal sealed class InstallerTelemetry {
         private const string Backend = "https://telemetry.melrenor.com/v1/installer-events";
-        private static readonly HttpClient client = new HttpClient();
+        private static readonly HttpClient Client = new HttpClient();
         private readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
         private readonly string carrierId, environment, version, kind, sessionId, backend, pending;
         private readonly int sequence;
@@ -95,7 +95,7 @@ namespace MelreNor.Installer {
             if (events.Count == 0) { return; }
             try {
                 using (StringContent content = new StringContent(serializer.Serialize(events), Encoding.UTF8, "application/json")) {
-                    using (HttpResponseMessage response = await client.PostAsync(backend, content, cancel).ConfigureAwait(false)) {
+                    using (HttpResponseMessage response = await Client.PostAsync(backend, content, cancel).ConfigureAwait(false)) {
                         if (!response.IsSuccessStatusCode) { return; }
                     }
                 }
