@@ -94,8 +94,8 @@ static int has_exited(Process *process)
 
 EXPORT int GetProcessTimes(Process *process, FileTime *created, FileTime *exited, FileTime *kernel, FileTime *user)
 {
-  ProcessStat stat = { 0 };
-  if (!has_exited(process)) process_stat(process->pid, &stat);
+  ProcessStat stat;
+  if (process_stat(process->pid, &stat) != 0 || stat.created != process->created) stat = (ProcessStat){ 0 };
   set_filetime(created, process->created);
   set_filetime(exited, 0);
   set_filetime(kernel, (int64_t)stat.kernel);
@@ -107,8 +107,9 @@ EXPORT int QueryFullProcessImageNameW(Process *process, int flags, uint16_t *pat
 {
   char link[64], image[PATH_MAX + 1];
   snprintf(link, sizeof link, "/proc/%d/exe", process->pid);
-  ssize_t size = has_exited(process) ? -1 : readlink(link, image, PATH_MAX);
-  if (size < 0) { errno = has_exited(process) ? 5 : win32_error(errno); return 0; }
+  int gone = has_exited(process);
+  ssize_t size = gone ? -1 : readlink(link, image, PATH_MAX);
+  if (size < 0) { errno = gone ? 5 : win32_error(errno); return 0; }
   image[size] = 0;
   size_t written = to_wide(image, path, *length);
   if (written >= *length) { errno = 122; return 0; }  /* ERROR_INSUFFICIENT_BUFFER */
