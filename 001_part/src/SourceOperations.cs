@@ -293,9 +293,9 @@ public static class SourceOperations {
     // call, which narrows the window in which it could have been swapped.
     case "rename":case "link":bool rename=operation=="rename";Entry movingSource=OpenNative(Get(Text(args,"parent")),Leaf(Text(args,"leaf")),false,false,false,"open",false,true,false,rename,false);try{if(rename&&args.Contains("expectedSource"))CheckRenameSource(movingSource,(IDictionary)args["expectedSource"]);MoveOrLink(movingSource,Get(Text(args,"targetParent")),Text(args,"targetLeaf"),rename,rename&&Flag(args,"replace"));}finally{movingSource.Dispose();}return null;
     // The child is opened without following reparse points, so removing a link removes the link
-    // and never its target. For "unlink" a directory is refused by Check, and for "rmdir" a file
-    // is refused.
-    case "unlink":case "rmdir":Entry removed=OpenNative(Get(Text(args,"parent")),Leaf(Text(args,"leaf")),operation=="rmdir",false,false,"open",false,true,true,true,false);try{Remove(removed);}finally{removed.Dispose();}return null;
+    // and never its target. The attributes-only open accepts either kind, so Check runs again with
+    // the kind of the operation: for "unlink" a directory is refused, and for "rmdir" a file.
+    case "unlink":case "rmdir":Entry removed=OpenNative(Get(Text(args,"parent")),Leaf(Text(args,"leaf")),operation=="rmdir",false,false,"open",false,true,true,true,false);try{Check(removed,operation=="rmdir",true);Remove(removed);}finally{removed.Dispose();}return null;
     case "remove-handle":Remove(Get(Text(args,"id")));return null;
     // Listing runs on a fresh handle to the same directory. That way EnumerationStarted and the
     // native scan position are separate for each listing, not shared with the caller's id.
