@@ -70,8 +70,10 @@ namespace MelreNor.Installer {
                 } else if (args[0] == "upload" && session.kind == "full") {
                     using (Mutex mutex = new Mutex(false, "Local\\MelreNorInstallerUploadLock-" + session.sessionId)) {
                         // Only one upload runs per session; if the lock is held, this call returns
-                        // at once.
-                        if (!mutex.WaitOne(0)) { return 0; }
+                        // at once. A lock abandoned by an ended upload is owned now and taken over.
+                        bool acquired;
+                        try { acquired = mutex.WaitOne(0); } catch (AbandonedMutexException) { acquired = true; }
+                        if (!acquired) { return 0; }
                         try {
                             using (EventWaitHandle stop = new EventWaitHandle(false, EventResetMode.ManualReset, "Local\\MelreNorInstallerUpload-" + session.sessionId)) {
                                 // This check comes after the event is created, so a stop signalled
@@ -89,8 +91,9 @@ namespace MelreNor.Installer {
                     SignalStop(context, session.sessionId);
                     try {
                         using (Mutex mutex = Mutex.OpenExisting("Local\\MelreNorInstallerUploadLock-" + session.sessionId)) {
-                            // Waits up to 6000 ms for any running upload to release the lock.
-                            if (mutex.WaitOne(6000)) { mutex.ReleaseMutex(); }
+                            // Waits up to 6000 ms for any running upload to release the lock; an
+                            // abandoned lock is owned once the wait ends, so it is released too.
+                            try { if (mutex.WaitOne(6000)) { mutex.ReleaseMutex(); } } catch (AbandonedMutexException) { mutex.ReleaseMutex(); }
                         }
                     } catch (WaitHandleCannotBeOpenedException) { } catch (AbandonedMutexException) { }
                 }
