@@ -135,11 +135,11 @@ public static class SourceOperations {
       uint access=Sync|ReadAttrs;
       // The root handle is never given Delete, so a writable volume root can't be removed through
       // its own handle.
-      if(directory){access|=(uint)(ReadControl|0x00000001/*FILE_LIST_DIRECTORY*/|(write?WriteAttrs|0x00000002/*FILE_ADD_FILE*/|0x00000004/*FILE_ADD_SUBDIRECTORY*/|(root?0:Delete):0)|(privateDirectory?WriteDac:0));}
-      else if(!attributesOnly)access|=(uint)((read?0x00000001/*FILE_READ_DATA*/:0)|(write?0x00000002/*FILE_WRITE_DATA*/|0x00000100/*FILE_WRITE_ATTRIBUTES*/:0));
+      if(directory){access|=ReadControl|0x00000001/*FILE_LIST_DIRECTORY*/|(write?WriteAttrs|0x00000002/*FILE_ADD_FILE*/|0x00000004/*FILE_ADD_SUBDIRECTORY*/|(root?0:Delete):0)|(privateDirectory?WriteDac:0);}
+      else if(!attributesOnly)access|=(uint)((read?0x00000001/*FILE_READ_DATA*/:0)|(write?0x00000002/*FILE_WRITE_DATA*/|WriteAttrs:0));
       else if(write)access|=WriteAttrs;
-      if(deleteAccess)access|=0x00010000; /*DELETE*/
-      uint options=0x00200020 /*FILE_OPEN_REPARSE_POINT|FILE_SYNCHRONOUS_IO_NONALERT*/|(uint)(directory?0x00000001/*FILE_DIRECTORY_FILE*/:0);
+      if(deleteAccess)access|=Delete;
+      uint options=NoFollow|Synchronous|(directory?Directory:0);
       IoStatus status;
       int result=self?NtOpenFile(out handle,access,ref attrs,out status,7,options):NtCreateFile(out handle,access,ref attrs,out status,IntPtr.Zero,0x00000080/*FILE_ATTRIBUTE_NORMAL*/,7,create=="create"?2u:create=="open-or-create"?3u:1u,options,IntPtr.Zero,0);
       // Some filesystems reject the extra object flag with this status. The open is then retried
