@@ -216,7 +216,7 @@ public static class SourceOperations {
   private static Dictionary<string,object> Stat(Entry entry) {
     Basic basic=Query<Basic>(entry,4);Standard standard=Query<Standard>(entry,5);Identity id=FileIdentity(entry);
     // The 16-byte file id is reversed so that the hex text reads as one big-endian number.
-    byte[] little=(byte[])id.Id.Clone();Array.Reverse(little);string ino=BitConverter.ToString(little).Replace("-","");
+    byte[] reversed=(byte[])id.Id.Clone();Array.Reverse(reversed);string ino=BitConverter.ToString(reversed).Replace("-","");
     return new Dictionary<string,object>{{"dev",id.Volume.ToString()},{"ino","0x"+ino},{"size",standard.Eof.ToString()},{"nlink",standard.Links.ToString()},{"mtimeNs",Time(basic.Write)},{"ctimeNs",Time(basic.Change)},{"birthtimeNs",Time(basic.Creation)},{"atimeNs",Time(basic.Access)},{"directory",standard.Directory!=0},{"reparse",(basic.Attributes&0x400)!=0},{"readonly",(basic.Attributes&1)!=0}};
   }
   /// <summary>
@@ -270,7 +270,7 @@ public static class SourceOperations {
     case "directory":Entry parent=Get(Text(args,"parent"));bool create=Flag(args,"create"),privateDirectory=Flag(args,"private");if(privateDirectory&&create&&Flag(args,"allowMissingPersistentAcls")&&!SupportsPersistentAcls(parent))privateDirectory=false;string disposition=create?Flag(args,"exclusive")?"create":"open-or-create":"open";return Add(OpenNative(parent,Leaf(Text(args,"leaf")),true,true,Flag(args,"writable"),disposition,privateDirectory,false,false,false,false));
     // Opened read-only, but with open-or-create, so an existing directory is reused. "created"
     // lets the caller tell the two cases apart.
-    case "mkdir":Entry deepParent=Get(Text(args,"parent"));Entry deepParentEntry=OpenNative(deepParent,Leaf(Text(args,"leaf")),true,true,false,"open-or-create",false,false,false,false,false);bool deepParentCreated=deepParentEntry.Created;return new Dictionary<string,object>{{"id",Add(deepParentEntry)},{"created",deepParentCreated}};
+    case "mkdir":Entry directory=OpenNative(Get(Text(args,"parent")),Leaf(Text(args,"leaf")),true,true,false,"open-or-create",false,false,false,false,false);return new Dictionary<string,object>{{"id",Add(directory)},{"created",directory.Created}};
     case "directory-self":return Add(Self(Get(Text(args,"id")),Flag(args,"writable"),Flag(args,"private")));
     // If truncation fails after a successful open, the entry is disposed so that no handle
     // outlives an id that was never issued.
