@@ -86,7 +86,7 @@ internal static class RuntimeProgram
       {
         // Matches the serializer's 2 MB limit so an oversized line fails with a clear message and
         // the loop continues with the next line.
-        if (line.Length > 2 * 1024 * 1024) throw new InvalidDataException("Source request too large.");
+        if (line.Length > Json.MaxJsonLength) throw new InvalidDataException("Source request too large.");
         var request = Json.DeserializeObject(line) as System.Collections.IDictionary;
         if (request == null) throw new InvalidDataException("Invalid source request.");
         requestId = request["requestId"];
