@@ -271,12 +271,10 @@ namespace MelreNor.Installer {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 owner.executablePath = path.ToString();
                 owner.processName = Path.GetFileName(owner.executablePath);
-                return;
             } catch (Exception error) {
                 owner.error = new { stage = "inspect_file_user_process_identity", type = error.GetType().FullName,
                     hresult = error is Win32Exception ? ((Win32Exception)error).NativeErrorCode : error.HResult,
                     message = error.Message, diagnostic = error.ToString() };
-                return;
             } finally {
                 if (process != IntPtr.Zero) CloseHandle(process);
             }
@@ -319,7 +317,7 @@ namespace MelreNor.Installer {
                     if (status != 234) throw new Win32Exception(status);
                     // Caps the allocation taken from a count reported by the native call.
                     if (needed > 1024) throw new InvalidOperationException("Restart Manager result exceeds 1024 processes");
-                    buffer = new ProcessInfo[(int)needed];
+                    buffer = new ProcessInfo[needed];
                     count = needed;
                 }
                 throw new Win32Exception(status);
